@@ -1,5 +1,4 @@
 using System;
-using CA.SOA.Wily.IntroscopeAgent.Trace.Synthesis;
 using System.Web;
 
 namespace com.ca.gd.asp

@@ -1,6 +1,5 @@
 using System;
 using System.Web;
-using CA.SOA.Wily.IntroscopeAgent.Trace.Synthesis;
 
 namespace com.ca.gd.asp
 {

@@ -5,17 +5,14 @@ using System.Text;
 using System.Web;
 using System.Web.SessionState;
 
-using com.wily.dotnetglue.java ; 
 using com.wily.dotnetglue.java.util ; 
 using com.wily.util;
 using com.wily.util.feedback ;
 using com.wily.util.properties ;
 using com.wily.util.text;
-using com.wily.util.connection;
 using com.wily.introscope.agent;
 using com.wily.introscope.agent.trace;
 using com.wily.introscope.agent.urlgroup;
-using com.wily.dotnetglue.java.io;
 
 namespace com.ca.gd.asp
 {
