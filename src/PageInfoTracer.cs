@@ -121,8 +121,8 @@ namespace com.ca.gd.asp
                     sUrlGroupsInitialized = true;
                     if (sRuleContainer != null)
                     {
-                        // The rule count is read only here. getNormalizedURL uses a count of zero
-                        // to skip rule matching entirely.
+                        // initializeURLGroups also sets the rule count, on every rebuild.
+                        // getNormalizedURL uses a count of zero to skip rule matching entirely.
                         sUrlGroupCount = sRuleContainer.size();
                     }
 
@@ -134,8 +134,7 @@ namespace com.ca.gd.asp
 
         public override void ITracer_startTrace(int tracerIndex, InvocationData data)
         {
-            // The URL tracing context is set on every start. The matching clear in
-            // ITracer_finishTrace sits inside the app-naming branch.
+            // The URL tracing context is set on every start and cleared on every finish.
             getComponentTracer().setInURLTracingContext();
             data.setParameterCallback(this);
             if ( fDoAppNaming )
@@ -171,6 +170,10 @@ namespace com.ca.gd.asp
                     // the frontend trace throws.
                     getComponentTracer().clearInURLTracingContext();
                 }
+            }
+            else
+            {
+                getComponentTracer().clearInURLTracingContext();
             }
         }
 
@@ -384,7 +387,9 @@ namespace com.ca.gd.asp
         {
             try
             {
-                sRuleContainer = new URLGroupRuleContainer();
+                // The rules are built apart and then replace the old ones, so requests never see
+                // a partly built set.
+                URLGroupRuleContainer ruleContainer = new URLGroupRuleContainer();
 
                 String groupKeysStr = ((PropertiesGlue)props).getProperty(kURLGroupKeysKey);
 
@@ -422,7 +427,7 @@ namespace com.ca.gd.asp
                             {
                                 // A rule is added only when both the prefix and the format are
                                 // non-empty. Otherwise a warning is logged and the key is skipped.
-                                sRuleContainer.add(pathPrefix, formatStr);
+                                ruleContainer.add(pathPrefix, formatStr);
                             }
                             else
                             {
@@ -435,6 +440,8 @@ namespace com.ca.gd.asp
                         }
                     }
                 }
+                sRuleContainer = ruleContainer;
+                sUrlGroupCount = ruleContainer.size();
             }
             catch (Exception ex)
             {

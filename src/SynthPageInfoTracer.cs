@@ -39,7 +39,8 @@ namespace com.ca.gd.asp
 		private static String kWebAppPathSeparator = "/" ; 
 		private static String kQueryMarker = "?";
 		private static String kURLGroupToLower = kURLGroupPrefix + ".tolower";
-		private bool fDoURLGroupToLower ;
+		// static, like the rules whose prefixes it lowercases: every instance matches the same way
+		private static volatile bool sDoURLGroupToLower ;
 		// must use volatile since these will be set in one thread and accessed in
 		// other threads.  Use with double-checked locking.
 		private static volatile bool sUrlGroupsInitialized = false; 
@@ -169,6 +170,10 @@ namespace com.ca.gd.asp
 					getComponentTracer().clearInURLTracingContext();
 				}
 			}    
+			else
+			{
+				getComponentTracer().clearInURLTracingContext();
+			}
 		}
 		
 		/**
@@ -308,8 +313,9 @@ namespace com.ca.gd.asp
 		{
 			try
 			{
-				sRuleContainer = new URLGroupRuleContainer();
-				fDoURLGroupToLower = props.getBooleanProperty(kURLGroupToLower, true) ;	
+				// build the rules apart, so that requests never see a partly built set
+				URLGroupRuleContainer ruleContainer = new URLGroupRuleContainer();
+				sDoURLGroupToLower = props.getBooleanProperty(kURLGroupToLower, true) ;	
 				//lookup the group keys
 				String keys = ((PropertiesGlue)props).getProperty(kURLGroupKeysKey);
 				int count = 0;
@@ -324,7 +330,7 @@ namespace com.ca.gd.asp
 						String pathPrefix = groupName + kURLGroupPathPrefixSuffix;
 						String format = groupName + kURLGroupFormatSuffix ; 
 						String prefixValue = ((PropertiesGlue)props).getProperty(pathPrefix);
-						if(fDoURLGroupToLower && prefixValue != null)
+						if(sDoURLGroupToLower && prefixValue != null)
 							prefixValue = prefixValue.ToLower();
 						String formatValue = null;
 						if (prefixValue != null && prefixValue.Length > 0)
@@ -332,7 +338,7 @@ namespace com.ca.gd.asp
 							formatValue = ((PropertiesGlue)props).getProperty(format);
 							if (formatValue != null && formatValue.Length > 0)
 							{
-								sRuleContainer.add(prefixValue, formatValue);
+								ruleContainer.add(prefixValue, formatValue);
 							}
 							else
 							{
@@ -348,6 +354,8 @@ namespace com.ca.gd.asp
 						}
 					}
 				}
+				sRuleContainer = ruleContainer;
+				sUrlGroupCount = ruleContainer.size();
 			}
 			catch (Exception e)
 			{
@@ -373,7 +381,7 @@ namespace com.ca.gd.asp
 			
 			if (partPath != null)
 			{
-				if (fDoURLGroupToLower)
+				if (sDoURLGroupToLower)
 					partPath = partPath.ToLower();
 			}
 		 	

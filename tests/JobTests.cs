@@ -82,16 +82,19 @@ namespace com.ca.gd.asp.tests
             Assert.Contains("httprequest.header.X-Tenant=acme", run.fLines);
         }
 
-        [Fact]
-        public void profileChangeRenamesTheNextRequest()
+        private const String kGroup = "introscope.agent.urlgroup.keys=g\nintroscope.agent.urlgroup.group.g.pathprefix=/shop\n";
+
+        [Theory]
+        [InlineData("PageInfoTracer", kGroup + "introscope.agent.urlgroup.group.g.format=/old\n", "URLs|/new")]
+        [InlineData("PageInfoTracer", "", "URLs|/new")]
+        [InlineData("SynthPageInfoTracer", "", "Real Users|URLs|/new")]
+        public void profileChangeRenamesTheNextRequest(String className, String start, String named)
         {
-            String group = "introscope.agent.urlgroup.keys=g\nintroscope.agent.urlgroup.group.g.pathprefix=/shop\n";
-            String changed = ExampleRun.profileFile(group + "introscope.agent.urlgroup.group.g.format=/new\n");
+            String changed = ExampleRun.profileFile(kGroup + "introscope.agent.urlgroup.group.g.format=/new\n");
 
-            ExampleRun run = new ExampleRun(group + "introscope.agent.urlgroup.group.g.format=/old\n",
-                "PageInfoTracer", kCartUrl, "-r", changed);
+            ExampleRun run = new ExampleRun(start, className, kCartUrl, "-r", changed);
 
-            Assert.Equal("metric: Apps|rootContext|URLs|/new", run.fLines[0]);
+            Assert.Equal("metric: Apps|rootContext|" + named, run.fLines[0]);
         }
 
         [Fact]

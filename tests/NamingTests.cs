@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Web;
+using System.Web.Hosting;
 using com.wily.introscope.agent;
 using com.wily.introscope.agent.trace;
 using com.wily.util.properties;
@@ -53,6 +56,21 @@ namespace com.ca.gd.asp.tests
             ExampleRun run = new ExampleRun("introscope.agent.urlgroup.tolower=false\n" + kGroups, "SynthPageInfoTracer", "http://localhost/Home/Index.aspx");
 
             Assert.Equal("metric: Apps|rootContext|Real Users|URLs|/Home/Index.aspx", run.fLines[0]);
+        }
+
+        [Fact]
+        public void everySynthTracerLowercasesThePath()
+        {
+            IntroscopeAgent agent = new IntroscopeAgent(new IndexedProperties());
+            HttpContext context = new HttpContext(new SimpleWorkerRequest("/", Environment.CurrentDirectory, "Home/Index.aspx", "", new StringWriter()));
+            new SynthPageInfoTracer(agent, new AttributeListing("ASP.NET"), new ProbeIdentification(), context);
+            SynthPageInfoTracer second = new SynthPageInfoTracer(agent, new AttributeListing("ASP.NET"), new ProbeIdentification(), context);
+            InvocationData data = new InvocationData(context);
+
+            second.ITracer_startTrace(0, data);
+            second.ITracer_finishTrace(0, data);
+
+            Assert.Equal("Apps|rootContext|Real Users|URLs|/home/index.aspx", Assert.Single(agent.getFrontendTraces()).fName);
         }
 
         [Theory]
