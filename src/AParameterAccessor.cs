@@ -20,7 +20,7 @@ namespace com.ca.gd.asp
             fParameterName = paramName;
         }
 
-        public String IParameterAcessor_getParameterName()
+        public String IParameterAccessor_getParameterName()
         {
             return fParameterName;
         }

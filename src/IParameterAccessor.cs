@@ -9,7 +9,7 @@ namespace com.ca.gd.asp
     /// </summary>
     interface IParameterAccessor
     {
-        String IParameterAcessor_getParameterName();
+        String IParameterAccessor_getParameterName();
         String IParameterAccessor_accessParameter(HttpContext context);
     }
 }

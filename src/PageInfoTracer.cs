@@ -654,7 +654,7 @@ namespace com.ca.gd.asp
                     String paramValue = sParameterAccessors[i].IParameterAccessor_accessParameter(context);
                     if (paramValue != null)
                     {
-                        String paramString = sParameterAccessors[i].IParameterAcessor_getParameterName();
+                        String paramString = sParameterAccessors[i].IParameterAccessor_getParameterName();
                         fAgent.IAgent_getModuleFeedback().debug("[PageInfoTracer::adding watched parameters] adding param ->" + paramString + " Value ->"+paramValue);
                         // The map key is the accessor's prefixed name, for example
                         // "httprequest.parameter.id".

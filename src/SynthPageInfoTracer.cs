@@ -541,7 +541,7 @@ namespace com.ca.gd.asp
 					String value = sParameterAccessors[i].IParameterAccessor_accessParameter(context);
 					if(value != null) 
 					{
-						String paramName = sParameterAccessors[i].IParameterAcessor_getParameterName();
+						String paramName = sParameterAccessors[i].IParameterAccessor_getParameterName();
 						fAgent.IAgent_getModuleFeedback().debug("[SynthPageInfoTracer::adding watched parameters] adding param ->" + paramName + " Value ->" + value);
 						parameters.put(paramName, value);
 					}
