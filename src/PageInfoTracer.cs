@@ -95,13 +95,13 @@ namespace com.ca.gd.asp
             fDoAppNaming = true;
             try
             {
-                String appnameProp = (String)((PropertiesGlue)fAgent.IAgent_getIndexedProperties()).getProperty("introscope.agent.blame.type");
-                if (appnameProp != null)
+                String blameType = ((PropertiesGlue)fAgent.IAgent_getIndexedProperties()).getProperty("introscope.agent.blame.type");
+                if (blameType != null)
                 {
                     // Per-application metric naming is on only when the blame type is "boundary".
                     // If the property is absent, naming stays on. If reading it fails, naming is
                     // turned off.
-                    fDoAppNaming = appnameProp.Equals("boundary");
+                    fDoAppNaming = blameType.Equals("boundary");
                 }
             }
             catch (Exception e)

@@ -97,9 +97,9 @@ namespace com.ca.gd.asp
 			fDoAppNaming = true;
 			try
 			{
-				String appName = ((PropertiesGlue)fAgent.IAgent_getIndexedProperties()).getProperty("introscope.agent.blame.type");
-				if (appName!=null)
-					fDoAppNaming = appName.Equals("boundary");
+				String blameType = ((PropertiesGlue)fAgent.IAgent_getIndexedProperties()).getProperty("introscope.agent.blame.type");
+				if (blameType!=null)
+					fDoAppNaming = blameType.Equals("boundary");
 			} 
 			catch(Exception e)
 			{
@@ -327,29 +327,29 @@ namespace com.ca.gd.asp
 						String token = key;
 						feedback.debug("[SynthPageInfoTracer::getNormalizedURL] Token " + count + " - " + token);
 						String groupName = kURLGroupKeyPrefix + token;
-						String pathPrefix = groupName + kURLGroupPathPrefixSuffix;
-						String format = groupName + kURLGroupFormatSuffix ; 
-						String prefixValue = ((PropertiesGlue)props).getProperty(pathPrefix);
+						String pathPrefixKey = groupName + kURLGroupPathPrefixSuffix;
+						String formatKey = groupName + kURLGroupFormatSuffix ; 
+						String prefixValue = ((PropertiesGlue)props).getProperty(pathPrefixKey);
 						if(sDoURLGroupToLower && prefixValue != null)
 							prefixValue = prefixValue.ToLower();
 						String formatValue = null;
 						if (prefixValue != null && prefixValue.Length > 0)
 						{
-							formatValue = ((PropertiesGlue)props).getProperty(format);
+							formatValue = ((PropertiesGlue)props).getProperty(formatKey);
 							if (formatValue != null && formatValue.Length > 0)
 							{
 								ruleContainer.add(prefixValue, formatValue);
 							}
 							else
 							{
-								feedback.warn("Mis-configured agent properties: " + pathPrefix + " has value " +
-									prefixValue + ", " + format + " has value " + formatValue + 
+								feedback.warn("Mis-configured agent properties: " + pathPrefixKey + " has value " +
+									prefixValue + ", " + formatKey + " has value " + formatValue + 
 									" (both must be non-null and non-empty)");
 							}
 						}
 						else
 						{
-							feedback.warn("Mis-configured agent properties: " + pathPrefix + " has value " + 
+							feedback.warn("Mis-configured agent properties: " + pathPrefixKey + " has value " + 
 								prefixValue + " -- it must be non-null and non-empty");
 						}
 					}
@@ -583,24 +583,24 @@ namespace com.ca.gd.asp
 		
 		private void loadUserIDMethod() 
 		{
-			String userID = fAgent.IAgent_getIndexedProperties().getTrimmedProperty("introscope.agent.transactiontracer.userid.method");
+			String userIdentMethod = fAgent.IAgent_getIndexedProperties().getTrimmedProperty("introscope.agent.transactiontracer.userid.method");
 			String key ; 
 			
 			//We can't retrieve the UserID, fall back to the empty accessor
-			if(userID == null) 
+			if(userIdentMethod == null) 
 			{
 				sUserIDAccessor = new NoUserIDAccessor();
 				this.getModuleFeedback().warn(getStringLocalizer().IStringLocalizer_getLocalizedString("Agent_Transaction_Trace_UserID_Not_Configured"));
 			} 
-			else if(userID.Equals(kUrlUserInfoGetValue))
+			else if(userIdentMethod.Equals(kUrlUserInfoGetValue))
 			{
 				sUserIDAccessor = new UrlUserInfoUserIDAccessor();
 			} 
-			else if(userID.Equals(kUserIdentityGetValue))
+			else if(userIdentMethod.Equals(kUserIdentityGetValue))
 			{
 				sUserIDAccessor = new ContextIdentityUserIDAccessor();
 			} 
-			else if(userID.Equals(kHttpRequestGetHeaderValue))
+			else if(userIdentMethod.Equals(kHttpRequestGetHeaderValue))
 			{
 				key = getIndexedProperties().getTrimmedProperty("introscope.agent.transactiontracer.userid.key");
 				if(key == null)
@@ -613,7 +613,7 @@ namespace com.ca.gd.asp
 					sUserIDAccessor = new GetHeaderUserIDAccessor(key);
 				}
 			} 
-			else if(userID.Equals(kHttpSessionGetAttributeValue))
+			else if(userIdentMethod.Equals(kHttpSessionGetAttributeValue))
 			{
 				key = getIndexedProperties().getTrimmedProperty("introscope.agent.transactiontracer.userid.key");
 				if(key == null)
@@ -629,7 +629,7 @@ namespace com.ca.gd.asp
 			else
 			{
 				sUserIDAccessor = new NoUserIDAccessor();
-				this.getModuleFeedback().error(getStringLocalizer().IStringLocalizer_getFormattedLocalizedString("Agent_Transaction_Trace_UserID_Unknown_Method", userID));
+				this.getModuleFeedback().error(getStringLocalizer().IStringLocalizer_getFormattedLocalizedString("Agent_Transaction_Trace_UserID_Unknown_Method", userIdentMethod));
 			}
 		}
 	
