@@ -149,7 +149,6 @@ namespace com.ca.gd.asp
 
         public override void ITracer_finishTrace(int tracerIndex, InvocationData data)
         {
-            long endTime = SystemGlue.currentTimeMillis();
             if( fDoAppNaming )
             {
                 try
@@ -243,8 +242,6 @@ namespace com.ca.gd.asp
                             HttpSessionState session = context.Session;
                             HttpServerUtility server = context.Server;
 
-                            Object user = context.User;
-                            
                             // User info, the correlation GUID and watched parameters are added
                             // before the URL fields. A watched parameter whose name matches a
                             // later key such as "URL" is overwritten.
@@ -262,7 +259,7 @@ namespace com.ca.gd.asp
                                 {
                                     // The query is skipped if an earlier step already put a "URL
                                     // Query" entry.
-                                    if (((AbstractMapGlue)parameters).getValue("URL Query") == null)
+                                    if (parameters.getValue("URL Query") == null)
                                     {
                                         String queryString = url.Query;
                                         if (queryString != null)
@@ -355,7 +352,7 @@ namespace com.ca.gd.asp
                     // The whole map is dumped at debug level for each request. kLogHttpProperties
                     // is a constant true, so only the debug level setting decides whether this
                     // output appears.
-                    IteratorGlue iterator = ((CollectionGlue)((AbstractMapGlue)parameters).entrySet()).iterator();
+                    IteratorGlue iterator = ((CollectionGlue)parameters.entrySet()).iterator();
                     while (iterator.hasNext())
                     {
                         MapEntryGlue entry = (MapEntryGlue)iterator.next();
@@ -402,10 +399,8 @@ namespace com.ca.gd.asp
                     // introscope.agent.urlgroup.group.k.pathprefix and .format.
                     String[] groupKeys = groupKeysStr.Split(',');
 
-                    foreach(String groupKey in groupKeys)
+                    foreach(String key in groupKeys)
                     {
-                        String key = (String)groupKey;
-
                         feedback.debug("[PageInfoTracer::getNormalizedURL] Token " + tokenCount + " - " + key);
 
                         String prefix = kURLGroupKeyPrefix + key;
@@ -475,9 +470,7 @@ namespace com.ca.gd.asp
                     {
                         HashMapGlue queryMap = new HashMapGlue();
 
-                        String queryString = (String)((AbstractMapGlue)parameters).getValue("URL Query");
-
-                        String characterEncoding = kDefaultCharacterEncoding;
+                        String queryString = (String)parameters.getValue("URL Query");
 
                         try
                         {
@@ -485,7 +478,7 @@ namespace com.ca.gd.asp
                             {
                                 // The query is parsed as ISO-8859-1 into its own map. If it can't
                                 // be parsed, the map stays empty and matching goes on.
-                                TomcatUtil.parseParameters(queryMap, queryString, characterEncoding);
+                                TomcatUtil.parseParameters(queryMap, queryString, kDefaultCharacterEncoding);
                             }
                         }
                         catch (Exception)
@@ -866,7 +859,7 @@ namespace com.ca.gd.asp
 		                                // getNormalizedURL.
 		                                HashMapGlue parameters = new HashMapGlue();
 		
-		                                if (((AbstractMapGlue)parameters).getValue("URL Query") == null)
+		                                if (parameters.getValue("URL Query") == null)
 	                                    {
 		                                        String queryString = url.Query;
 	   											if(kLogHttpProperties) {

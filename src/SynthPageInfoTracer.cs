@@ -151,7 +151,6 @@ namespace com.ca.gd.asp
 		 */
 		public override void	ITracer_finishTrace(int tracerIndex, InvocationData data)
 		{
-			long now = com.wily.dotnetglue.java.lang.SystemGlue.currentTimeMillis() ;
 			if (fDoAppNaming)
 			{
 				try
@@ -227,7 +226,6 @@ namespace com.ca.gd.asp
 						HttpRequest request = context.Request;
 						HttpSessionState session = context.Session ; 
 						HttpServerUtility server = context.Server ; 
-						Object user = context.User ; 
 						// get user info
 						addUserInfo(context, parameters);
 						// get CorGuID
@@ -324,9 +322,8 @@ namespace com.ca.gd.asp
 					String[] groupKeys = keys.Split(',') ;
 					foreach(String key in groupKeys)
 					{
-						String token = key;
-						feedback.debug("[SynthPageInfoTracer::getNormalizedURL] Token " + count + " - " + token);
-						String groupName = kURLGroupKeyPrefix + token;
+						feedback.debug("[SynthPageInfoTracer::getNormalizedURL] Token " + count + " - " + key);
+						String groupName = kURLGroupKeyPrefix + key;
 						String pathPrefixKey = groupName + kURLGroupPathPrefixSuffix;
 						String formatKey = groupName + kURLGroupFormatSuffix ; 
 						String prefixValue = ((PropertiesGlue)props).getProperty(pathPrefixKey);
@@ -396,12 +393,11 @@ namespace com.ca.gd.asp
 					{
 						HashMapGlue paramsAsMap = new HashMapGlue();
 						String queryParams = (String) parameters.getValue("URL Query");
-						String enc = kDefaultCharacterEncoding;
 						try 
 						{
 							if (queryParams != null)
 							{
-								TomcatUtil.parseParameters(paramsAsMap, queryParams, enc);
+								TomcatUtil.parseParameters(paramsAsMap, queryParams, kDefaultCharacterEncoding);
 							}
 						}
 						catch (Exception) { }
@@ -726,8 +722,7 @@ namespace com.ca.gd.asp
 												String scriptName = "unknownScript";
 												String group = "unknownGroup";
 												String seqNum = "0";
-												foreach (String onePair in extraInfoSplit) {
-													String one = onePair.ToString();
+												foreach (String one in extraInfoSplit) {
 													if (one == null) continue;
 													if (one.Trim().StartsWith("request_id=")) {
 														int equals = one.IndexOf("=");
