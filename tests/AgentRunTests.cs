@@ -10,8 +10,8 @@ using Xunit;
 
 namespace com.ca.gd.asp.tests
 {
-    /// <summary>One test for each job of the tracers, as the agent runs them.</summary>
-    public class JobTests
+    /// <summary>One test for each thing the tracers do, run as the agent runs them.</summary>
+    public class AgentRunTests
     {
         private const String kBoundary = "introscope.agent.blame.type=boundary\n";
         private const String kCartUrl = "http://localhost:8080/shop/Cart/View.aspx?id=7";
