@@ -119,12 +119,6 @@ namespace com.ca.gd.asp
                 {
                     initializeURLGroups(fAgent);
                     sUrlGroupsInitialized = true;
-                    if (sRuleContainer != null)
-                    {
-                        // initializeURLGroups also sets the rule count, on every rebuild.
-                        // getNormalizedURL uses a count of zero to skip rule matching entirely.
-                        sUrlGroupCount = sRuleContainer.size();
-                    }
 
                     sUrlConfigListener = new URLConfigurationListener(this);
                     fAgent.addConfigurationListener(sUrlConfigListener);
@@ -436,6 +430,7 @@ namespace com.ca.gd.asp
                     }
                 }
                 sRuleContainer = ruleContainer;
+                // getNormalizedURL uses a count of zero to skip rule matching entirely.
                 sUrlGroupCount = ruleContainer.size();
             }
             catch (Exception ex)

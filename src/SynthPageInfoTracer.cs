@@ -114,7 +114,6 @@ namespace com.ca.gd.asp
 				{
 					initializeURLGroups(fAgent);
 					sUrlGroupsInitialized = true;
-					if (sRuleContainer != null) sUrlGroupCount = sRuleContainer.size();
 					// create an inner class as a configuration listener
 					sUrlConfigListener = new URLConfigurationListener(this);
 					fAgent.addConfigurationListener(sUrlConfigListener);
